@@ -5,7 +5,7 @@ namespace MarioBL;
 
 public enum CapType
 {
-    Normal,
+    None,
     Wing,
     Metal,
     Vanish

@@ -26,6 +26,9 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(MarioBL.MarioMod), "MarioBL", "1.0.0", "MarioBL")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace MarioBL;
 
 public class MarioMod : MelonMod

@@ -42,6 +42,35 @@ namespace MarioBL
             public float[] tex = new float[6144];
         }
 
+        /// <summary>
+        /// A puppet in the palette's look: native geometry buffers, a mesh with the mirrored winding
+        /// that Mario.BuildVisual uses, and a native character for the puppet renderer. Returns null,
+        /// with whatever was made torn down, when the library is not ready or the native create fails.
+        /// </summary>
+        static Puppet Create(MarioColor palette)
+        {
+            if (!MarioMod.LibReady) return null;
+            const int MAXV = 1024 * 3;
+            var p = new Puppet { palette = palette };
+            p.geo.position = Marshal.AllocHGlobal(MAXV * 3 * 4);
+            p.geo.normal = Marshal.AllocHGlobal(MAXV * 3 * 4);
+            p.geo.color = Marshal.AllocHGlobal(MAXV * 3 * 4);
+            p.geo.uv = Marshal.AllocHGlobal(MAXV * 2 * 4);
+            p.v = new Il2CppStructArray<Vector3>(MAXV);
+            p.n = new Il2CppStructArray<Vector3>(MAXV);
+            p.uv = new Il2CppStructArray<Vector2>(MAXV);
+            var idx = new Il2CppStructArray<int>(MAXV);
+            for (int i = 0; i < MAXV; i += 3) { idx[i] = i; idx[i + 1] = i + 2; idx[i + 2] = i + 1; }
+            p.mesh = new Mesh();
+            p.mesh.MarkDynamic();
+            p.mesh.vertices = p.v; p.mesh.normals = p.n; p.mesh.uv = p.uv;
+            p.mesh.SetTriangles(idx, 0);
+            p.go = Effects.MeshObject("SM64 Mario Puppet", p.mesh, MarioLook.For(palette).GetMaterial());
+            p.id = SM64.sm64_mario_create(0f, 0f, 0f);
+            if (p.id < 0) { Destroy(p); return null; }
+            return p;
+        }
+
         public static void OnData(byte sender, MarioSyncData d)
         {
             // Packs sender and index into one key, e.g. sender 2, index 1 gives 513; keys stay
