@@ -1,6 +1,6 @@
 /* Stand-in for BoneLib written for this project: the BoneMenu tree. Pages keep their elements by
    name in order (creating a name again replaces it); the host finds an element by its path from
-   Root and presses, sets or steps it, which calls the mod's callback. */
+   Root and presses or sets it, which calls the mod's callback. */
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -30,7 +30,7 @@ public class Page : Element
     public EnumElement CreateEnum(string name, Color color, Enum value, Action<Enum> callback) => Add(new EnumElement(name, value, callback));
 
     public FloatElement CreateFloat(string name, Color color, float value, float increment, float min, float max, Action<float> callback)
-        => Add(new FloatElement(name, value, increment, min, max, callback));
+        => Add(new FloatElement(name, value, min, max, callback));
 
     // Resolves a path such as "Mario 64/Config/Size" from Root; names may hold '/' themselves, so
     // each split point is tried. Null when nothing matches.
@@ -73,28 +73,18 @@ public class EnumElement : Element
     internal EnumElement(string name, Enum value, Action<Enum> callback) : base(name) { Value = value; this.callback = callback; }
 
     public void SetValue(Enum value) { Value = value; callback?.Invoke(value); }
-
-    // The next value of the enum, after the last the first.
-    public void Step()
-    {
-        var all = Enum.GetValues(Value.GetType());
-        SetValue((Enum)all.GetValue((Array.IndexOf(all, Value) + 1) % all.Length));
-    }
 }
 
 public class FloatElement : Element
 {
     private readonly Action<float> callback;
-    private readonly float increment, min, max;
+    private readonly float min, max;
     public float Value { get; private set; }
 
-    internal FloatElement(string name, float value, float increment, float min, float max, Action<float> callback) : base(name)
+    internal FloatElement(string name, float value, float min, float max, Action<float> callback) : base(name)
     {
-        Value = value; this.increment = increment; this.min = min; this.max = max; this.callback = callback;
+        Value = value; this.min = min; this.max = max; this.callback = callback;
     }
 
     public void SetValue(float value) { Value = Mathf.Clamp(value, min, max); callback?.Invoke(Value); }
-
-    // Up by the increment (down with a negative direction), kept within min..max.
-    public void Step(int direction = 1) => SetValue(Value + increment * direction);
 }

@@ -7,9 +7,6 @@ namespace BoneLib;
 
 public struct LevelInfo
 {
-    public string title;
-
-    public LevelInfo(string title) { this.title = title; }
 }
 
 public static class Hooking

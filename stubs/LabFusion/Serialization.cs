@@ -14,7 +14,6 @@ public interface INetSerializable
 
 public interface INetSerializer
 {
-    bool IsReader { get; }
     void SerializeValue(ref byte value);
     void SerializeValue(ref short value);
     void SerializeValue(ref int value);
@@ -28,7 +27,6 @@ public class NetWriter : INetSerializer
 
     public NetWriter(int capacity = 0) { bytes = new List<byte>(capacity); }
 
-    public bool IsReader => false;
     public byte[] ToArray() => bytes.ToArray();
 
     private void Put(Span<byte> b) { foreach (var x in b) bytes.Add(x); }
@@ -47,7 +45,6 @@ public class NetReader : INetSerializer
 
     public NetReader(byte[] data, int offset = 0) { this.data = data; pos = offset; }
 
-    public bool IsReader => true;
 
     private ReadOnlySpan<byte> Take(int n)
     {

@@ -24,7 +24,7 @@ public static class StandInServer
     }
 
     // The packet RelayModule would send for data: TMessage's tag, then the data's bytes.
-    public static byte[] Pack<TMessage, TData>(TData data) where TMessage : ModuleMessageHandler where TData : INetSerializable
+    internal static byte[] Pack<TMessage, TData>(TData data) where TMessage : ModuleMessageHandler where TData : INetSerializable
     {
         ushort tag = ModuleMessageManager.TagOf(typeof(TMessage));
         var writer = new NetWriter(2 + (data.GetSize() ?? 0));

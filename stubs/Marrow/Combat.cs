@@ -17,7 +17,6 @@ public class Attack
 public class ImpactProperties : MonoBehaviour
 {
     public readonly List<Attack> attacks = new List<Attack>();
-    public float totalDamage;
 
-    public void ReceiveAttack(Attack attack) { attacks.Add(attack); totalDamage += attack.damage; }
+    public void ReceiveAttack(Attack attack) => attacks.Add(attack);
 }

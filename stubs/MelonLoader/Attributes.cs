@@ -9,20 +9,15 @@ public class MelonInfoAttribute : Attribute
 {
     public Type Type { get; }
     public string Name { get; }
-    public string Version { get; }
-    public string Author { get; }
 
     public MelonInfoAttribute(Type type, string name, string version, string author)
     {
-        Type = type; Name = name; Version = version; Author = author;
+        Type = type; Name = name;
     }
 }
 
 [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
 public class MelonGameAttribute : Attribute
 {
-    public string Developer { get; }
-    public string Name { get; }
-
-    public MelonGameAttribute(string developer, string name) { Developer = developer; Name = name; }
+    public MelonGameAttribute(string developer, string name) { }
 }

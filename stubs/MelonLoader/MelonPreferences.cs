@@ -65,7 +65,6 @@ public class MelonPreferences_Category
         string saved = MelonPreferences.ReadSaved(Identifier, identifier);
         if (saved != null)
         {
-            if (typeof(T) == typeof(string) && saved.Length >= 2 && saved[0] == '"' && saved[^1] == '"') saved = saved[1..^1];
             try { e.Value = (T)Convert.ChangeType(saved, typeof(T), CultureInfo.InvariantCulture); }
             catch (FormatException) { }
         }
@@ -73,11 +72,7 @@ public class MelonPreferences_Category
         return e;
     }
 
-    public void SaveToFile(bool printmsg = true)
-    {
-        MelonPreferences.Save();
-        if (printmsg) MelonLogger.Msg("Preferences saved");
-    }
+    public void SaveToFile(bool printmsg = true) => MelonPreferences.Save();
 }
 
 public abstract class MelonPreferences_Entry
@@ -94,7 +89,6 @@ public class MelonPreferences_Entry<T> : MelonPreferences_Entry
 
     internal override string SavedText => Value switch {
         bool b => b ? "true" : "false",
-        string s => "\"" + s + "\"",
         _ => Convert.ToString(Value, CultureInfo.InvariantCulture)
     };
 }

@@ -39,7 +39,6 @@ public class Material : Object
     public void SetColor(string name, Color value) { if (System.Array.IndexOf(colorNames, name) >= 0) colors[name] = value; }
     public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : Color.white;
     public void SetFloat(string name, float value) { if (System.Array.IndexOf(floatNames, name) >= 0) floats[name] = value; }
-    public float GetFloat(string name) => floats.TryGetValue(name, out var f) ? f : 0f;
 }
 
 public class Texture : Object
@@ -68,7 +67,6 @@ public class Texture2D : Texture
         raw = (byte[])data.Clone();
     }
 
-    public byte[] GetRawTextureData() => (byte[])raw.Clone();
     public void Apply() { }
     public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 }

@@ -20,7 +20,6 @@ public static class Mathf
     public static int RoundToInt(float f) => (int)MathF.Round(f);
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
-    public static float Atan(float f) => MathF.Atan(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Exp(float f) => MathF.Exp(f);
