@@ -25,6 +25,9 @@ public class CapTests : ModTest
         Assert.Empty(Effects.Caps);
         Assert.NotEqual(0u, m.State.flags & SM64.MARIO_WING_CAP);
         Assert.NotEqual(0, SM64.sm64_get_current_background_music());
+        foreach (var art in new[] { "power.rgba", "coin.rgba", "cap_metal.rgba", "cap_wing.rgba", "cap_vanish.rgba" })
+            Assert.NotSame(Effects.White(), Effects.LoadEmbedded(art, FilterMode.Point));
+        Assert.DoesNotContain("missing resource", Log.ToString());
         Assert.Equal(12, Named("SM64 Mario").GetComponent<MeshFilter>().sharedMesh.GetTriangles(1).Length);
 
         Game.Menu("Mario 64/Config/Cap Music", "false");

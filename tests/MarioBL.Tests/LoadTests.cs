@@ -11,11 +11,16 @@ namespace MarioBL.Tests;
 
 public class LoadTests : ModTest
 {
-    public LoadTests() : base(false, "[Mario64BL]\nSize = 3\nColor = 2\n") { }
+    public LoadTests() : base(false) { }
 
     [Fact]
     public void LoadsPreferencesMenuLibraryAndSync()
     {
+        Game.Menu("Mario 64/Config/Size", "Big");
+        Game.Menu("Mario 64/Skins/Wario");
+        MarioMod.prefSize.Value = 0;
+        MarioMod.prefColor.Value = 0;
+        Game.LoadMod();
         Assert.Equal(MarioSize.Big, MarioMod.Size);
         Assert.Equal(MarioColor.Wario, MarioMod.Color64);
         foreach (var item in new[] { "Spawn / Respawn Mario", "Skins/Waluigi", "Config/Volume", "Config/Cap" })

@@ -29,6 +29,16 @@ public class MenuTests : ModTest
     }
 
     [Fact]
+    public void BuddiesJumpUpToATargetAbove()
+    {
+        Player.RigManager.transform.position = new Vector3(0f, 1f, 0f);
+        Game.Press("J");
+        var buddy = MarioMod.Marios.Single();
+        Game.Frames(4);
+        Assert.NotEqual(0u, buddy.State.action & SM64.ACT_FLAG_AIR);
+    }
+
+    [Fact]
     public void EvilMarioPunchesThePlayer()
     {
         var rig = Player.RigManager;
@@ -83,14 +93,14 @@ public class MenuTests : ModTest
         Game.Frames(20);
         Game.Release();
         var at = m.Pos;
-        Game.Menu("Mario 64/Skins/Luigi");
+        Game.Menu("Mario 64/Skins/Wario");
         Assert.NotSame(m, Me);
-        Assert.Equal(MarioColor.Luigi, Me.palette);
+        Assert.Equal(MarioColor.Wario, Me.palette);
         Assert.True((Me.Pos - at).magnitude < 0.02f);
         Game.Frames(2);
         var mat = Named("SM64 Mario").GetComponent<MeshRenderer>().sharedMaterials[0];
-        Assert.Equal("MarioAtlas_Luigi", mat.mainTexture.name);
-        Assert.Contains("Color = 1", File.ReadAllText("UserData/MelonPreferences.cfg"));
+        Assert.Equal("MarioAtlas_Wario", mat.mainTexture.name);
+        Assert.Contains("Color = 2", File.ReadAllText("UserData/MelonPreferences.cfg"));
     }
 
     [Fact]

@@ -30,7 +30,7 @@ public abstract class ModTest : IDisposable
 
     protected ModTest() : this(true) { }
 
-    protected ModTest(bool lib, string savedPrefs = null)
+    protected ModTest(bool lib)
     {
         Hooking.RaiseLevelUnloaded();
         foreach (var f in typeof(Hooking).GetFields(BindingFlags.NonPublic | BindingFlags.Static)) f.SetValue(null, null);
@@ -39,7 +39,6 @@ public abstract class ModTest : IDisposable
         Directory.SetCurrentDirectory(dir);
         Directory.CreateDirectory("UserData");
         File.Delete("UserData/MelonPreferences.cfg");
-        if (savedPrefs != null) File.WriteAllText("UserData/MelonPreferences.cfg", savedPrefs);
         Keyboard.current = new Keyboard();
         NetworkInfo.HasServer = false;
         StandInServer.TakeSent();
