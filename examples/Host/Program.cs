@@ -96,11 +96,12 @@ public static class Game
     public static KeyControl Key(string name) =>
         (KeyControl)typeof(Keyboard).GetProperty(name + "Key", BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance).GetValue(Keyboard.current);
 
+    // A player's press: down for four frames (two of his ticks), pressed this frame on the first only.
     public static void Press(string name)
     {
         var k = Key(name);
         k.isPressed = k.wasPressedThisFrame = true;
-        Frames(1);
+        Frames(4);
         k.isPressed = false;
     }
 

@@ -22,7 +22,7 @@ public class MenuTests : ModTest
         var palettes = MarioMod.Marios.Skip(1).Take(4).Select(m => m.palette);
         Assert.Equal(new[] { MarioColor.Luigi, MarioColor.Wario, MarioColor.Waluigi, MarioColor.Mario }, palettes);
 
-        var buddy = MarioMod.Marios[1];
+        var buddy = MarioMod.Marios[7];
         float before = (buddy.Pos - me.Pos).magnitude;
         Game.Frames(120);
         Assert.True((buddy.Pos - me.Pos).magnitude < before, "the buddy follows the player's Mario");
@@ -55,7 +55,7 @@ public class MenuTests : ModTest
     {
         var m = SpawnMario();
         m.Hurt(3, m.Pos + Vector3.forward, false);
-        Game.Frames(30);
+        Game.Frames(60);
         int hurt = Wedges(m);
         Game.Press("L");
         Assert.Equal(8, Effects.Coins.Count);

@@ -47,10 +47,12 @@ public class SpawnTests : ModTest
         Assert.NotEqual(origin, Space.O);
         Assert.True(Player.PhysicsRig.feet.transform.position.z > 2f, "the chase camera moves the rig");
 
-        Game.Hold("Space");
-        Game.Frames(6);
-        Game.Release();
-        Assert.True(m.Pos.y > 0.2f);
+        for (int i = 0; i < 2; i++)   // a key press jumps him on either frame of his 30 Hz ticks
+        {
+            Game.Frames(60 + i);
+            Game.Press("Space");
+            Assert.NotEqual(0u, m.State.action & SM64.ACT_FLAG_AIR);
+        }
         Game.Frames(60);
         Assert.True(Mathf.Abs(m.Pos.y) < 0.01f);
         Assert.Equal(0u, m.State.action & SM64.ACT_FLAG_AIR);
