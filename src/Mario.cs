@@ -237,6 +237,8 @@ namespace MarioBL
             // Without this seed, Pos would read the origin until the first native tick and the
             // terrain reload in Tick would recenter there.
             state.px = sm.x; state.py = sm.y; state.pz = sm.z;
+            // He is created with full health, so the meter's first wedge count is his real one.
+            state.health = 0x880;
 
             // The visual is only built on successful creation, so a failed instance has no mesh
             // for Render to touch.

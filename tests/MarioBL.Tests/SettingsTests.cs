@@ -22,9 +22,10 @@ public class SettingsTests : ModTest
         Game.Menu("Mario 64/Config/Hide My Body", "true");
         Assert.False(body.enabled);
 
+        var meter = Named("Mario Health");
+        Assert.False(meter.activeSelf, "no flash after a spawn at full health");
         m.Hurt(2, m.Pos + Vector3.forward, false);
         Game.Frames(2);
-        var meter = Named("Mario Health");
         Assert.True(meter.activeSelf);
         Game.Menu("Mario 64/Config/Health Meter", "false");
         Game.Frames(2);
