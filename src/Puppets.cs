@@ -44,8 +44,9 @@ namespace MarioBL
 
         /// <summary>
         /// A puppet in the palette's look: native geometry buffers, a mesh with the mirrored winding
-        /// that Mario.BuildVisual uses, and a native character for the puppet renderer. Returns null,
-        /// with whatever was made torn down, when the library is not ready or the native create fails.
+        /// that Mario.BuildVisual uses, and a native character when one can stand at the origin.
+        /// The puppet renderer draws from the sent pose, so a failed create (no floor there, or no
+        /// World without a Mario of one's own) leaves id -1. Returns null when the library is not ready.
         /// </summary>
         static Puppet Create(MarioColor palette)
         {
@@ -67,7 +68,6 @@ namespace MarioBL
             p.mesh.SetTriangles(idx, 0);
             p.go = Effects.MeshObject("SM64 Mario Puppet", p.mesh, MarioLook.For(palette).GetMaterial());
             p.id = SM64.sm64_mario_create(0f, 0f, 0f);
-            if (p.id < 0) { Destroy(p); return null; }
             return p;
         }
 
