@@ -391,7 +391,8 @@ namespace MarioBL
         public void LateFrame()
         {
             // Only the controlled instance ever moves the rig for the camera.
-            if (!Alive || !controlled) return;
+            // Not while a hand of that rig holds him either, or the rig would chase itself.
+            if (!Alive || !controlled || heldBy != null) return;
             FollowCamera();
         }
 

@@ -43,18 +43,26 @@ public class HandTests : ModTest
     public void AHandGrabsHimAndThrowsHimWhenLetGo()
     {
         var m = SpawnMario();
+        var feet = Player.PhysicsRig.feet.transform;
         var hand = Player.RightHand.transform;
         hand.position = m.Center;
         Player.RightController._solvedGrip = 1f;
         Game.Frames(4);
         hand.position += Vector3.up * 0.5f;
         Game.Frames(4);
+        var rigAt = feet.position;
+        var heldAt = m.Pos;
+        Game.Frames(120);   // a still hand, in the default camera
+        Assert.Equal(rigAt, feet.position);
+        Assert.True((m.Pos - heldAt).magnitude < 0.01f, "held steady under the hand at " + m.Pos);
         Assert.True(m.Pos.y > 0.4f, "he hangs from the hand");
         for (int i = 0; i < 6; i++) { hand.position += new Vector3(0.1f, 0f, 0f); Game.Frames(2); }
         Player.RightController._solvedGrip = 0f;
-        float x = m.Pos.x;
+        Game.Frames(2);
+        var v = new Vector3(-m.State.vx, m.State.vy, m.State.vz);
+        Assert.True(v.x > 10f && Mathf.Abs(v.z) < 1f && Mathf.Abs(v.y) < 10f, "thrown with the hand's swing: " + v);
         Game.Frames(20);
-        Assert.True(m.Pos.x > x + 0.3f, "thrown along the hand's swing");
+        Assert.NotEqual(rigAt, feet.position);   // the camera follows him again
     }
 
     [Fact]
