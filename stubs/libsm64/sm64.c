@@ -209,7 +209,7 @@ static int anim_of(const Mario *m)
 }
 
 /* ---- the figure ---- */
-typedef struct { Geometry *g; int n; float at[3], yaw, body, squash; } Pen;
+typedef struct { Geometry *g; int n; float at[3], yaw, body, squash; int metal; } Pen;
 static const float BLUE[3] = { 0, 0, 1 }, RED[3] = { 1, 0, 0 }, SKIN[3] = { 1, 0.8f, 0.6f }, WHITE[3] = { 1, 1, 1 };
 
 /* Local point -> world: part pitch about its pivot, squash, whole-body pitch about y 60, yaw, position. */
@@ -243,8 +243,8 @@ static void tri(Pen *d, const float *a, const float *b, const float *c, const fl
     }
 }
 
-/* A box (centre c, half sizes h) hanging from pivot, turned by pitch; cap boxes use the first
- * atlas column, others the solid-colour uv (1,1). */
+/* A box (centre c, half sizes h) hanging from pivot, turned by pitch; cap boxes, and every box of
+ * a metal Mario, use the first atlas column, others the solid-colour uv (1,1). */
 static void box(Pen *d, const float pivot[3], float pitch, const float c[3], const float h[3], const float col[3], int cap)
 {
     static const int F[6][4] = { { 0, 2, 6, 4 }, { 1, 5, 7, 3 }, { 0, 4, 5, 1 }, { 2, 3, 7, 6 }, { 0, 1, 3, 2 }, { 4, 6, 7, 5 } };
@@ -258,8 +258,8 @@ static void box(Pen *d, const float pivot[3], float pitch, const float c[3], con
         sub(e1, q[1], q[0]); sub(e2, q[2], q[0]); cross(n, e1, e2);
         if (dot(n, out) < 0) for (int a = 0; a < 3; a++) { float t = q[1][a]; q[1][a] = q[3][a]; q[3][a] = t; }
         for (int i = 0; i < 4; i++) place(d, pivot, pitch, q[i], w[i]);
-        tri(d, w[0], w[1], w[2], col, cap ? CAP1 : SOLID);
-        tri(d, w[0], w[2], w[3], col, cap ? CAP2 : SOLID);
+        tri(d, w[0], w[1], w[2], col, cap || d->metal ? CAP1 : SOLID);
+        tri(d, w[0], w[2], w[3], col, cap || d->metal ? CAP2 : SOLID);
     }
 }
 
@@ -268,7 +268,7 @@ static void draw(Geometry *g, const float at[3], float yaw, int anim, int frame,
 {
     if (!g || !g->position || !g->normal || !g->color || !g->uv) return;
     float leg[2] = { 0, 0 }, arm[2] = { 0, 0 }, s;
-    Pen d = { g, 0, { at[0], at[1], at[2] }, yaw, 0, 1 };
+    Pen d = { g, 0, { at[0], at[1], at[2] }, yaw, 0, 1, (flags & 0x4) != 0 };
     switch (anim)
     {
     case A_WALK: case A_RUN:

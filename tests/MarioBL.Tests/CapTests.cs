@@ -42,9 +42,12 @@ public class CapTests : ModTest
     {
         var m = SpawnMario();
         Game.Press("J");
+        var mesh = Named("SM64 Mario").GetComponent<MeshFilter>().sharedMesh;
+        var plainUvs = mesh.uv.ToArray();
         Game.Menu("Mario 64/Config/Cap", "Metal");
         Game.Frames(2);
         Assert.All(MarioMod.Marios, x => Assert.NotEqual(0u, x.State.flags & SM64.MARIO_METAL_CAP));
+        Assert.NotEmpty(mesh.uv.ToArray().Except(plainUvs));   // his body shaded from its normals
 
         Game.Menu("Mario 64/Config/Cap", "Vanish");
         Game.Frames(2);
