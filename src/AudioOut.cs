@@ -89,7 +89,8 @@ namespace MarioBL
         public void Destroy()
         {
             if (go != null) UnityEngine.Object.Destroy(go);
-            go = null; src = null;
+            if (clip != null) UnityEngine.Object.Destroy(clip);
+            go = null; src = null; clip = null;
         }
     }
 }

@@ -47,15 +47,15 @@ internal static class Npc
         {
             // keep a running damage total per body; enough of it kills.
             int key = brain.GetInstanceID();
-            // Totals are kept per brain instance id. With damage 3, the totals go 3, 6, 9: the
-            // third hit passes 8 and kills whatever health remains, and every hit also removes 1.5
-            // hp.
+            // Totals are kept per brain instance id until the kill. With damage 3, the totals go 3,
+            // 6, 9: the third hit passes 8 and kills whatever health remains, and every hit also
+            // removes 1.5 hp.
             marioHp.TryGetValue(key, out float dealt);
             dealt += damage; marioHp[key] = dealt;
 
             try {                                 // take their health with it so they actually go down
                 var h = brain.behaviour?.health;
-                if (h != null) { h.cur_hp -= damage * 0.5f; if (dealt >= 8f || h.cur_hp <= 0f) h.Kill(); }
+                if (h != null) { h.cur_hp -= damage * 0.5f; if (dealt >= 8f || h.cur_hp <= 0f) { marioHp.Remove(key); h.Kill(); } }
             } catch (Exception e) { if (!warned) { warned = true; MelonLogger.Warning("Mario NPC health: " + e.Message); } }
             try { brain.DealDamage(damage); did = true; }
             catch (Exception e) { if (!warned) { warned = true; MelonLogger.Warning("Mario NPC damage: " + e.Message); } }

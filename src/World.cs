@@ -122,9 +122,9 @@ public class World
         // points all within half a unit of one integer point.
         if (nrm.sqrMagnitude < 1e-6f) return false;
         // If the rounded normal points away from want, swapping v1 and v2 reverses the winding and
-        // so the facing.
+        // so the facing, and the normal with it.
         var want = new Vector3(-nU.x, nU.y, nU.z);
-        if (Vector3.Dot(nrm, want) < 0f) { (s.v1x, s.v2x) = (s.v2x, s.v1x); (s.v1y, s.v2y) = (s.v2y, s.v1y); (s.v1z, s.v2z) = (s.v2z, s.v1z); }
+        if (Vector3.Dot(nrm, want) < 0f) { (s.v1x, s.v2x) = (s.v2x, s.v1x); (s.v1y, s.v2y) = (s.v2y, s.v1y); (s.v1z, s.v2z) = (s.v2z, s.v1z); nrm = -nrm; }
         if (nrm.y < 0.5f * nrm.magnitude) s.type = 123;   // steep faces get a non-floor surface type
         list.Add(s);
         return true;
@@ -177,7 +177,7 @@ public class World
             if (!exactCache.TryGetValue(id, out var src)) { src = BuildExact(c); exactCache[id] = src; }
             if (src == null) continue;                            // not readable/too big - nothing to add for this one
             // keep this id out of the probe: stops a collider already in the static set from being added twice
-            exactIds.Add(id);
+            if (statics.Count < MAX_STATIC) exactIds.Add(id);
 
             // The cap is checked per triangle, so the collider being read when it is reached may
             // be cut off partway.

@@ -30,14 +30,13 @@ typedef struct { ObjectTransform transform; uint32_t surfaceCount; Surface *surf
 #define F_SWIM 0x2000u
 #define F_INTANGIBLE 0x1000u
 #define F_INVULNERABLE 0x20000u
-#define F_KICK 0x80000u
 #define F_ATTACK 0x800000u
 #define ACT_IDLE 0x00000001u
 #define ACT_WALK 0x00000002u
 #define ACT_CROUCH 0x00000003u
 #define ACT_PUNCH (0x04u | F_ATTACK)
 #define ACT_JUMP (0x05u | F_AIR)
-#define ACT_KICK (0x06u | F_AIR | F_KICK | F_ATTACK)
+#define ACT_KICK 0x018008ACu /* the jump kick: air and attacking */
 #define ACT_SWIM (0x07u | F_SWIM)
 #define ACT_KNOCK (0x08u | F_AIR | F_INVULNERABLE)
 #define ACT_DYING (0x09u | F_INTANGIBLE | F_INVULNERABLE)

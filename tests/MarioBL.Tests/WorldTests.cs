@@ -2,6 +2,9 @@
  * The level around him: static and probe collision, platforms (job 17), water (job 18) and the
  * first person camera (job 4).
  */
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using BoneLib;
 using FluidLab;
 using MarioBL.Host;
@@ -21,6 +24,8 @@ public class WorldTests : ModTest
         var world = World.I = new World();
         world.ReloadStatic(new Vector3(100f, 0f, 0f), true);
         Assert.Equal(12, world.StaticCount);
+        var statics = (List<SM64.Surface>)typeof(World).GetField("statics", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(world);
+        Assert.Equal(new[] { 320, 320 }, statics.Where(t => t.type != 123).Select(t => t.v0y));   // only the top is floor
 
         var crate = Box("Crate", new Vector3(104f, 0.5f, 0f), Vector3.one, 50f);
         uint probe = uint.MaxValue;
@@ -30,6 +35,39 @@ public class WorldTests : ModTest
         Assert.NotEqual(uint.MaxValue, probe);
         int id = SM64.sm64_mario_create(top.x, top.y + 2f, top.z);
         Assert.True(id >= 0, "the probe's floor quads lie over the crate");
+        SM64.sm64_mario_delete(id);
+        World.DeleteProbe(ref probe);
+        MarioMod.Despawn();
+    }
+
+    [Fact]
+    public void CollidersPastTheTriangleCapAreLeftToTheProbe()
+    {
+        var verts = new List<Vector3>();
+        var tris = new List<int>();
+        for (int x = 0; x < 100; x++)
+            for (int z = 0; z < 70; z++)
+            {
+                int i = verts.Count;
+                verts.Add(new Vector3(96f + x * 0.05f, -4f, z * 0.05f));
+                verts.Add(new Vector3(96f + x * 0.05f, -4f, z * 0.05f + 0.05f));
+                verts.Add(new Vector3(96.05f + x * 0.05f, -4f, z * 0.05f));
+                tris.AddRange(new[] { i, i + 1, i + 2, i + 1, i + 2, i });
+            }
+        var mesh = new Mesh { vertices = verts.ToArray() };
+        mesh.triangles = tris.ToArray();
+        new GameObject("Dense").AddComponent<MeshCollider>().sharedMesh = mesh;
+        Box("Ledge", new Vector3(104f, 0.5f, 0f), Vector3.one);
+        Space.S = 320f;
+        var world = World.I = new World();
+        world.ReloadStatic(new Vector3(100f, 0f, 0f), true);
+        Assert.Equal(14000, world.StaticCount);
+
+        uint probe = uint.MaxValue;
+        world.BuildProbe(new Vector3(104f, 1f, 0f), Vector3.zero, ref probe);
+        var top = Space.ToSm(new Vector3(104f, 1f, 0f));
+        int id = SM64.sm64_mario_create(top.x, top.y + 2f, top.z);
+        Assert.True(id >= 0, "the probe's floor quads lie over the ledge");
         SM64.sm64_mario_delete(id);
         World.DeleteProbe(ref probe);
         MarioMod.Despawn();
