@@ -45,14 +45,14 @@ public class WorldTests : ModTest
     {
         var verts = new List<Vector3>();
         var tris = new List<int>();
-        for (int x = 0; x < 100; x++)
-            for (int z = 0; z < 70; z++)
+        for (int x = 0; x < 100; x++)   // 14000 triangles below him fill the cap
+            for (int z = 0; z < 140; z++)
             {
                 int i = verts.Count;
                 verts.Add(new Vector3(96f + x * 0.05f, -4f, z * 0.05f));
                 verts.Add(new Vector3(96f + x * 0.05f, -4f, z * 0.05f + 0.05f));
                 verts.Add(new Vector3(96.05f + x * 0.05f, -4f, z * 0.05f));
-                tris.AddRange(new[] { i, i + 1, i + 2, i + 1, i + 2, i });
+                tris.AddRange(new[] { i, i + 1, i + 2 });
             }
         var mesh = new Mesh { vertices = verts.ToArray() };
         mesh.triangles = tris.ToArray();
