@@ -35,7 +35,7 @@ namespace MarioBL
         /// Vertex capacity of every buffer: 3072 vertices, which is 1024 triangles of three
         /// unshared vertices each.
         /// </summary>
-        const int MAXV = 1024 * 3;
+        const int MAXV = SM64.GEO_MAX_TRIANGLES * 3;
 
         /// <summary>
         /// True for the player-driven character; it alone locks the rig, reads controllers, handles
@@ -260,7 +260,7 @@ namespace MarioBL
         /// </summary>
         public Vector3 Center => Pos + Vector3.up * (HeightM * 0.45f);
         public Vector3 FaceDir => Space.UnityDirFromYaw(state.faceAngle);
-        bool Grounded => (state.action & 0x800) == 0; // ACT_FLAG_AIR = jumping, falling, midair
+        bool Grounded => (state.action & SM64.ACT_FLAG_AIR) == 0; // jumping, falling, midair
 
         /// <summary>
         /// Returns a unit horizontal vector. It falls back to Vector3.forward when there is no head
@@ -518,7 +518,7 @@ namespace MarioBL
             SM64.sm64_set_mario_health(id, 0x880);
             // Forcing freefall drops him cleanly from the new point onto the ground, whatever
             // action he was dying in.
-            SM64.sm64_set_mario_action(id, 0x0100088C); // freefall
+            SM64.sm64_set_mario_action(id, SM64.ACT_FREEFALL);
             // The configured cap is given back silently.
             ApplyCap(false);
         }
@@ -800,7 +800,7 @@ namespace MarioBL
                     if (holdOffset.magnitude > HeightM) holdOffset = holdOffset.normalized * HeightM;
                     // Freefall cancels whatever he was doing; while held, Tick then pins his
                     // position to the hand.
-                    SM64.sm64_set_mario_action(id, 0x0100088C); // freefall
+                    SM64.sm64_set_mario_action(id, SM64.ACT_FREEFALL);
                 }
             }
             else
@@ -1026,13 +1026,13 @@ namespace MarioBL
         {
             // scales with his size
             float s = Mathf.Clamp(HeightM / 0.5f, 0.6f, 3f);
-            if ((state.flags & 0x4) != 0) s *= 2f; // metal cap
+            if ((state.flags & SM64.MARIO_METAL_CAP) != 0) s *= 2f;
             uint a = state.action;
             // For example, with HeightM 0.5 the size factor s is 1, so a ground pound deals 3.5,
             // doubled to 7 with the metal cap. The factor is clamped to 0.6..3.
-            if (a == 0x008008A9) return 3.5f * s; // ground pound
+            if (a == SM64.ACT_GROUND_POUND) return 3.5f * s;
             if (a == 0x018008AC) return 2.2f * s; // jump kicks
-            if ((a & 0x800) != 0) return 1.8f * s;  // air attacks
+            if ((a & SM64.ACT_FLAG_AIR) != 0) return 1.8f * s;  // air attacks
             return 1.2f * s;
         }
 
@@ -1049,11 +1049,11 @@ namespace MarioBL
             int carriedId = carried != null ? carried.GetInstanceID() : 0;
             // 1) attacks (not while flying).
             //    For ground pounds, the hit is centered on his feet.
-            if ((act & 0x800000) != 0 && act != 0x10880899)
+            if ((act & SM64.ACT_FLAG_ATTACKING) != 0 && act != SM64.ACT_FLYING)
             {
                 // Ground pounds center the hit sphere on his feet, and other attacks center it 0.4
                 // of his height in front of his chest.
-                bool pound = act == 0x008008A9;
+                bool pound = act == SM64.ACT_GROUND_POUND;
                 var hitSpot = pound ? Pos : body + FaceDir * (h * 0.4f);
                 // Radius 0.45 of his height; results land in the shared overlap buffer, so at most
                 // 64 colliders count.
@@ -1119,7 +1119,7 @@ namespace MarioBL
             }
             else hitThisAttack.Clear();
             // 1b) hitting other Marios
-            if ((act & 0x800000) != 0)
+            if ((act & SM64.ACT_FLAG_ATTACKING) != 0)
                 foreach (var other in MarioMod.Marios)
                 {
                     // Other characters are checked by distance, not physics. Their own
@@ -1130,10 +1130,10 @@ namespace MarioBL
                     // ground pound, else 2.
                     var c = body + FaceDir * (h * 0.4f);
                     if ((other.Center - c).magnitude < h * 0.6f)
-                        other.Hurt(act == 0x008008A9 ? 3u : 2u, body, false);
+                        other.Hurt(act == SM64.ACT_GROUND_POUND ? 3u : 2u, body, false);
                 }
             // 2) running into props bumps them along
-            if (Grounded && state.forwardVelocity > 4f && (act & 0x800000) == 0)
+            if (Grounded && state.forwardVelocity > 4f && (act & SM64.ACT_FLAG_ATTACKING) == 0)
             {
                 // Only when running on the ground above 4 units of forward speed, and not
                 // attacking.
@@ -1183,7 +1183,7 @@ namespace MarioBL
                 }
             }
             // 4) getting hurt by fast-moving objects
-            if (state.invincTimer == 0 && (state.action & (0x20000 | 0x1000)) == 0)
+            if (state.invincTimer == 0 && (state.action & (SM64.ACT_FLAG_INVULNERABLE | SM64.ACT_FLAG_INTANGIBLE)) == 0)
             {
                 // A capsule from ankle to head height, 0.28 of his height in radius, catches
                 // incoming objects; it is skipped while invincible or while either action bit in
@@ -1255,7 +1255,7 @@ namespace MarioBL
             if (!Alive) return;
             var p = Space.ToSm(fromWorld);
             // The source position tells the native side which way to knock him back.
-            SM64.sm64_mario_take_damage(id, wedges, big ? 0x8u : 0u, p.x, p.y, p.z);
+            SM64.sm64_mario_take_damage(id, wedges, big ? SM64.INT_SUBTYPE_BIG_KNOCKBACK : 0u, p.x, p.y, p.z);
         }
 
         // somebody's gun went off - if the shot line passes near him and nothing static
@@ -1306,7 +1306,7 @@ namespace MarioBL
                 // on the swimming action bit.
                 SM64.sm64_mario_heal(id, 4);
                 // underwater coin sound while swimming
-                SM64.sm64_play_sound_global((state.action & 0x2000) != 0 ? 0x38128081 : 0x38118081);
+                SM64.sm64_play_sound_global((state.action & SM64.ACT_FLAG_SWIMMING) != 0 ? SM64.SOUND_COIN_WATER : SM64.SOUND_COIN);
             }
         }
 
@@ -1330,7 +1330,7 @@ namespace MarioBL
                 bool wingTile = plain && u >= 0.8171819f && uv[(v + 1) * 2] >= 0.8171819f && uv[(v + 2) * 2] >= 0.8171819f;
                 // Cap triangles are those with all three vertices in the first tile column. With
                 // the metal flag set, every plain non-wing triangle gets cap shading.
-                bool capTile = plain && !wingTile && ((state.flags & 0x4) != 0 || (u < TILE && uv[(v + 1) * 2] < TILE && uv[(v + 2) * 2] < TILE));
+                bool capTile = plain && !wingTile && ((state.flags & SM64.MARIO_METAL_CAP) != 0 || (u < TILE && uv[(v + 1) * 2] < TILE && uv[(v + 2) * 2] < TILE));
                 for (int k = 0; k < 3; k++)
                 {
                     int i = v + k;
@@ -1392,7 +1392,7 @@ namespace MarioBL
         void UpdateVanishLook()
         {
             // vanish cap = the translucent material, swapped on cap pickup/loss.
-            bool vanish = (state.flags & 0x2) != 0;
+            bool vanish = (state.flags & SM64.MARIO_VANISH_CAP) != 0;
             // Materials change only on transitions, and never after Destroy clears go.
             if (vanish == vanishShown || go == null) return;
             vanishShown = vanish;
@@ -1410,21 +1410,21 @@ namespace MarioBL
         {
             // Priority order: held in a hand, then the throw pose, then the pickup pose, then
             // carrying poses. -1 lets the native action animation play unchanged.
-            if (heldBy != null) return 88; // lifted
+            if (heldBy != null) return SM64.ANIM_BEING_GRABBED;
             // Timers count down inside this method, once per tick and only while their branch is
             // reached.
-            if (throwTimer > 0) { throwTimer -= TICK; return 82; }
+            if (throwTimer > 0) { throwTimer -= TICK; return SM64.ANIM_THROW_LIGHT; }
             if (carried == null) return -1;
             // pickTimer only counts down while still carrying. HoldCarried's lift uses the same
             // timer, so the pose and the lift finish together.
-            if (pickTimer > 0) { pickTimer -= TICK; return 107; }
+            if (pickTimer > 0) { pickTimer -= TICK; return SM64.ANIM_PICK_UP_LIGHT; }
             // While either of these action bits is set, the carried object stays in his hands
             // without a carry pose.
-            if ((state.action & 0x802000) != 0) return -1; // busy attacking or swimming
-            if (!Grounded) return state.vy > 0 ? 65 : 67;
-            if (state.forwardVelocity > 18f) return 23;
-            if (state.forwardVelocity > 1.5f) return 22;
-            return 63;
+            if ((state.action & (SM64.ACT_FLAG_ATTACKING | SM64.ACT_FLAG_SWIMMING)) != 0) return -1; // busy attacking or swimming
+            if (!Grounded) return state.vy > 0 ? SM64.ANIM_JUMP_LIGHT : SM64.ANIM_FALL_LIGHT;
+            if (state.forwardVelocity > 18f) return SM64.ANIM_RUN_LIGHT;
+            if (state.forwardVelocity > 1.5f) return SM64.ANIM_WALK_LIGHT;
+            return SM64.ANIM_IDLE_LIGHT;
         }
 
         // --- collectibles ---
@@ -1455,9 +1455,9 @@ namespace MarioBL
         /// </summary>
         static uint CapFlag(CapType c) => c switch
         {
-            CapType.Vanish => 0x2,  // MARIO_VANISH_CAP
-            CapType.Metal => 0x4,   // MARIO_METAL_CAP
-            CapType.Wing => 0x8,   // MARIO_WING_CAP
+            CapType.Vanish => SM64.MARIO_VANISH_CAP,
+            CapType.Metal => SM64.MARIO_METAL_CAP,
+            CapType.Wing => SM64.MARIO_WING_CAP,
             _ => 0
         };
 
@@ -1477,7 +1477,7 @@ namespace MarioBL
         void KeepCap()
         {
             // put the cap back on, and give the endless cap extra time while it's still running
-            if (state.health >= 0x100 && (state.flags & 0x30) == 0) SM64.sm64_mario_restore_cap(id);
+            if (state.health >= 0x100 && (state.flags & (SM64.MARIO_CAP_ON_HEAD | SM64.MARIO_CAP_IN_HAND)) == 0) SM64.sm64_mario_restore_cap(id);
             // The rest applies only when an infinite cap of a real type is configured and he has
             // at least one wedge.
             uint flag = CapFlag(MarioMod.Cap);
@@ -1730,7 +1730,7 @@ namespace MarioBL
             else
             {
                 // chase camera behind him; while flying, it follows his facing and sits a bit higher
-                bool orbit = state.action == 0x10880899; // flying
+                bool orbit = state.action == SM64.ACT_FLYING;
                 var fwd = orbit ? FaceDir : HeadFlatForward();
                 // The chase distance is 2.6 of his height while walking and 3.5 while flying, at
                 // least 1.6 m; when flying the camera is also lifted and follows his facing.

@@ -342,7 +342,7 @@ public class MarioMod : MelonMod
 
             RomPtr = (byte*)Marshal.AllocHGlobal(rom.Length);
             Marshal.Copy(rom, 0, (nint)RomPtr, rom.Length);
-            RawTexture = new byte[704 * 64 * 4];
+            RawTexture = new byte[SM64.TEX_W * SM64.TEX_H * 4];
             fixed (byte* tp = RawTexture)
                 SM64.sm64_global_init(RomPtr, tp);
             SM64.sm64_audio_init(RomPtr);

@@ -51,7 +51,7 @@ namespace MarioBL
         static Puppet Create(MarioColor palette)
         {
             if (!MarioMod.LibReady) return null;
-            const int MAXV = 1024 * 3;
+            const int MAXV = SM64.GEO_MAX_TRIANGLES * 3;
             var p = new Puppet { palette = palette };
             p.geo.position = Marshal.AllocHGlobal(MAXV * 3 * 4);
             p.geo.normal = Marshal.AllocHGlobal(MAXV * 3 * 4);
@@ -162,7 +162,7 @@ namespace MarioBL
                     if (textured && !upper)
                     {
                         // Metal cap, or the first atlas tile: map from the normal instead.
-                        if ((s.flags & 4u) != 0u || tu < 0.09090909f)
+                        if ((s.flags & SM64.MARIO_METAL_CAP) != 0u || tu < 0.09090909f)
                         {
                             // Division by 11 keeps the result inside the first tile tested by the
                             // 1/11 threshold above; e.g. normal x 1, y 0 gives tu ≈ 0.0009, tv
