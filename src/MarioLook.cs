@@ -33,7 +33,7 @@ namespace MarioBL
             byte[] raw = MarioMod.RawTexture;
             // LoadRawTextureData expects RawTexture to hold 704*64*4 = 180,224 bytes for this
             // RGBA32 size.
-            Texture2D t = new Texture2D(704, 64, TextureFormat.RGBA32, false);
+            Texture2D t = new Texture2D(SM64.TEX_W, SM64.TEX_H, TextureFormat.RGBA32, false);
             t.LoadRawTextureData(raw);
             t.Apply();
             t.filterMode = FilterMode.Bilinear; t.wrapMode = TextureWrapMode.Clamp;
@@ -132,8 +132,8 @@ namespace MarioBL
         {
             if (tex != null) return;
             // 704*640*4 = 1,802,240 zeroed bytes, so unbaked areas stay transparent black.
-            px = new byte[704 * 640 * 4];
-            tex = new Texture2D(704, 640, TextureFormat.RGBA32, false);
+            px = new byte[W * H * 4];
+            tex = new Texture2D(W, H, TextureFormat.RGBA32, false);
             tex.name = "MarioAtlas_" + palette; // atlas is generated at runtime
             tex.filterMode = FilterMode.Bilinear; tex.wrapMode = TextureWrapMode.Clamp;
             tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
@@ -148,8 +148,8 @@ namespace MarioBL
         {
             // Raw data starts at the bottom row, so yTop 0 lands in stored row 639, byte offset
             // 639*704*4 = 1,799,424.
-            int yFromTop = 639 - yTop;
-            int i = (yFromTop * 704 + x) * 4;
+            int yFromTop = H - 1 - yTop;
+            int i = (yFromTop * W + x) * 4;
             px[i] = r; px[i + 1] = g; px[i + 2] = b; px[i + 3] = 255;
         }
 
@@ -181,24 +181,24 @@ namespace MarioBL
                     // Slots follow first-seen order; from the 221st distinct colour on, slot 219
                     // is returned unstored and unpainted, so those colours show slot 219's colour.
                     slot = swatches.Count;
-                    if (slot >= 220) slot = 219; // sheet full
+                    if (slot >= SWX * SWY) slot = SWX * SWY - 1; // sheet full
                     else
                     {
                         swatches[key] = slot;
                         // 44 slots of 16 px span the 704 px width and 220 slots fill five rows,
                         // the 80 px above band 1; slot 45 starts at x0 16, y0 16.
-                        int x0 = (slot % 44) * 16, y0 = (slot / 44) * 16;
+                        int x0 = (slot % SWX) * SW, y0 = (slot / SWX) * SW;
                         byte rr = (byte)(key >> 16), gg = (byte)(key >> 8), bb = (byte)key;
-                        for (int y = 0; y < 16; y++)
-                            for (int x = 0; x < 16; x++)
+                        for (int y = 0; y < SW; y++)
+                            for (int x = 0; x < SW; x++)
                                 Set(x0 + x, y0 + y, rr, gg, bb);
                         dirty = true;
                     }
                 }
                 // Sampling the centre keeps bilinear filtering inside the swatch: slot 45 gives
                 // (24, 24), uv (24/704, 1 - 24/640) = (0.034, 0.9625).
-                float sx = (slot % 44) * 16 + 8, sy = (slot / 44) * 16 + 8;
-                return new Vector2(sx / 704f, 1f - sy / 640f);
+                float sx = (slot % SWX) * SW + 8, sy = (slot / SWX) * SW + 8;
+                return new Vector2(sx / W, 1f - sy / H);
             }
             int band;
             if (!bands.TryGetValue(key, out band))
@@ -206,13 +206,13 @@ namespace MarioBL
                 // Band 0 is the swatch area; the eighth and later new colours reuse band 7 unbaked
                 // and show its tint.
                 band = 1 + bands.Count;
-                if (band >= 8) band = 7;
+                if (band >= BANDS) band = BANDS - 1;
                 else { bands[key] = band; BakeBand(band, key); }
             }
             // The 8 skips the spill rows and v picks one of 64 source rows: band 2 at v 0.5 gives
             // row 200, v = 1 - 200/640 = 0.6875; u indexes the strip directly.
-            float yRow = band * 80 + 8 + Mathf.Clamp01(v) * 64f;
-            return new Vector2(u, 1f - yRow / 640f);
+            float yRow = band * BAND + 8 + Mathf.Clamp01(v) * SM64.TEX_H;
+            return new Vector2(u, 1f - yRow / H);
         }
 
         // Tints the 64 source rows of the raw texture with one color, blending
@@ -223,22 +223,22 @@ namespace MarioBL
             float tr = ((key >> 16) & 0xFF) / 255f, tg = ((key >> 8) & 0xFF) / 255f, tb = (key & 0xFF) / 255f;
             // Rows -8 to 71 fill the band's 80 rows; clamping srcY repeats source rows 0 and 63
             // into the spill so edge sampling stays within this band's tint.
-            for (int yy = -8; yy < 64 + 8; yy++)
+            for (int yy = -8; yy < SM64.TEX_H + 8; yy++)
             {
                 int srcY = Mathf.Clamp(yy, 0, 63);
-                for (int x = 0; x < 704; x++)
+                for (int x = 0; x < W; x++)
                 {
-                    int si = (srcY * 704 + x) * 4;
+                    int si = (srcY * SM64.TEX_W + x) * 4;
                     float a = raw[si + 3] / 255f;
                     // Alpha 0 gives pure tint, alpha 1 the source: tint (1,0,0) over grey 0.5 at
                     // alpha 0.5 gives (0.75, 0.25, 0.25).
                     float or = tr + (raw[si] / 255f - tr) * a;
                     float og = tg + (raw[si + 1] / 255f - tg) * a;
                     float ob = tb + (raw[si + 2] / 255f - tb) * a;
-                    Set(x, band * 80 + 8 + yy, (byte)(or * 255), (byte)(og * 255), (byte)(ob * 255));
+                    Set(x, band * BAND + 8 + yy, (byte)(or * 255), (byte)(og * 255), (byte)(ob * 255));
                     // Set always writes alpha 255, so these columns overwrite it again.
                     if (x >= 576) // keep the source alpha in the right-hand columns
-                        px[((639 - (band * 80 + 8 + yy)) * 704 + x) * 4 + 3] = raw[si + 3];
+                        px[((H - 1 - (band * BAND + 8 + yy)) * W + x) * 4 + 3] = raw[si + 3];
                 }
             }
             dirty = true;
