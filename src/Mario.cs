@@ -586,14 +586,14 @@ namespace MarioBL
             // Input is cleared first, so any early return below leaves him standing still.
             inputs.buttonA = inputs.buttonB = inputs.buttonZ = 0;
             inputs.stickX = inputs.stickY = 0;
-            var self = MarioMod.PlayerMario;
+            var player = MarioMod.PlayerMario;
             // The boss uses its own input routine; everything below is follow logic.
             if (evil) { EvilInput(); return; }
             Vector3 target;
             // He follows the player-driven character when there is a live one other than himself,
             // otherwise the player's physical feet; with neither readable he idles.
-            if (self != null && !ReferenceEquals(self, this) && self.Alive)
-                target = self.Pos;
+            if (player != null && !ReferenceEquals(player, this) && player.Alive)
+                target = player.Pos;
             else
             {
                 try { target = BoneLib.Player.PhysicsRig.feet.transform.position; }
@@ -637,8 +637,8 @@ namespace MarioBL
             // Unlike the follower, the boss also targets the player-driven character when that is
             // itself a live character, falling back to the player's feet.
             Vector3 target;
-            var self = MarioMod.PlayerMario;
-            if (self != null && self.Alive) target = self.Pos;
+            var player = MarioMod.PlayerMario;
+            if (player != null && player.Alive) target = player.Pos;
             else
             {
                 try { target = BoneLib.Player.PhysicsRig.feet.transform.position; }
@@ -1047,7 +1047,7 @@ namespace MarioBL
             uint act = state.action;
             // The carried body's id is skipped by every check below; 0 when nothing is carried.
             int carriedId = carried != null ? carried.GetInstanceID() : 0;
-            // 1) attacks (not while flying).
+            // attacks (not while flying).
             //    For ground pounds, the hit is centered on his feet.
             if ((act & SM64.ACT_FLAG_ATTACKING) != 0 && act != SM64.ACT_FLYING)
             {
@@ -1118,7 +1118,7 @@ namespace MarioBL
                 }
             }
             else hitThisAttack.Clear();
-            // 1b) hitting other Marios
+            // hitting other Marios
             if ((act & SM64.ACT_FLAG_ATTACKING) != 0)
                 foreach (var other in MarioMod.Marios)
                 {
@@ -1132,7 +1132,7 @@ namespace MarioBL
                     if ((other.Center - c).magnitude < h * 0.6f)
                         other.Hurt(act == SM64.ACT_GROUND_POUND ? 3u : 2u, body, false);
                 }
-            // 2) running into props bumps them along
+            // running into props bumps them along
             if (Grounded && state.forwardVelocity > 4f && (act & SM64.ACT_FLAG_ATTACKING) == 0)
             {
                 // Only when running on the ground above 4 units of forward speed, and not
@@ -1153,7 +1153,7 @@ namespace MarioBL
                     rb.AddForce(FaceDir * push, ForceMode.VelocityChange);
                 }
             }
-            // 3) jump on enemies
+            // jump on enemies
             if (!Grounded && state.vy < 0)
             {
                 // Only while falling, and with a small sphere at his feet, so brushing an enemy's
@@ -1182,7 +1182,7 @@ namespace MarioBL
                     break;
                 }
             }
-            // 4) getting hurt by fast-moving objects
+            // getting hurt by fast-moving objects
             if (state.invincTimer == 0 && (state.action & (SM64.ACT_FLAG_INVULNERABLE | SM64.ACT_FLAG_INTANGIBLE)) == 0)
             {
                 // A capsule from ankle to head height, 0.28 of his height in radius, catches
@@ -1594,20 +1594,20 @@ namespace MarioBL
                 for (int t = 0; t < curTris; t++)
                 {
                     // a whole tri gets collapsed at once, if any vertex is near the head
-                    bool out_ = false;
-                    for (int k = 0; k < 3 && !out_; k++)
+                    bool nearHead = false;
+                    for (int k = 0; k < 3 && !nearHead; k++)
                     {
                         var vi = uVerts[t * 3 + k];
                         // The stored x is negated back so the distance is measured in native sm64
                         // space.
                         float ex = -vi.x - head.x, ey = vi.y - head.y, ez = vi.z - head.z;
-                        if (ex * ex + ey * ey + ez * ez < 55f * 55f) out_ = true;
+                        if (ex * ex + ey * ey + ez * ez < 55f * 55f) nearHead = true;
                     }
-                    if (!out_) continue;
+                    if (!nearHead) continue;
                     // All three corners are set to the first vertex, so nothing is drawn for that
                     // triangle.
-                    var cap = uVerts[t * 3];
-                    uVerts[t * 3 + 1] = cap; uVerts[t * 3 + 2] = cap;
+                    var first = uVerts[t * 3];
+                    uVerts[t * 3 + 1] = first; uVerts[t * 3 + 2] = first;
                 }
             }
 

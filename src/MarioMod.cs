@@ -267,14 +267,14 @@ public class MarioMod : MelonMod
         if (!LibReady || Player.Head == null) return;
         // Without a World the height is estimated from the size preference: Small gives 160 / 320
         // = 0.5 m.
-        float hPu = World.I != null ? Mario.HeightM : 160f / ScaleFor(Size);
+        float height = World.I != null ? Mario.HeightM : 160f / ScaleFor(Size);
         Vector3 at;
         if (PlayerMario != null && PlayerMario.Alive)
-            at = PlayerMario.Pos + PlayerMario.FaceDir * Mathf.Max(0.3f, hPu * 1.5f);
+            at = PlayerMario.Pos + PlayerMario.FaceDir * Mathf.Max(0.3f, height * 1.5f);
         else at = Mario.PickSpawnPoint(0f);
         // The cap lands 1.5 heights in front of a live Mario (at least 0.3 m), raised 0.35
         // heights, sized 0.32 heights with a 0.07 m minimum.
-        Effects.SpawnCap(t, at + Vector3.up * (hPu * 0.35f), Mathf.Max(0.07f, hPu * 0.32f));
+        Effects.SpawnCap(t, at + Vector3.up * (height * 0.35f), Mathf.Max(0.07f, height * 0.32f));
     }
 
     // Spawns an extra Mario a short way off, running over to you.
@@ -440,13 +440,13 @@ public class MarioMod : MelonMod
             Space.S = ScaleFor(Size);
             if (Cam == CamMode.FirstPerson) {
                 // a first person Mario is eye sized, otherwise you see nothing but the inside of his head
-                float hPu = 1.6f;
+                float eyeHeight = 1.6f;
                 // Eye height above the feet sets the scale: a 1.6 m height gives S = 75, making
                 // the 120 su Mario 1.6 m tall. The height is clamped to 0.8–2.2 m and stays 1.6 m
                 // if the rig lookup throws.
-                try { hPu = Mathf.Clamp(Player.Head.position.y - Player.PhysicsRig.feet.transform.position.y, 0.8f, 2.2f); }
+                try { eyeHeight = Mathf.Clamp(Player.Head.position.y - Player.PhysicsRig.feet.transform.position.y, 0.8f, 2.2f); }
                 catch { }
-                Space.S = 120f / hPu;   // Mario is 120 su tall
+                Space.S = 120f / eyeHeight;   // Mario is 120 su tall
             }
 
             var m = new Mario(true, Color64, Mario.PickSpawnPoint(0f));

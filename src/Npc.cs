@@ -23,7 +23,7 @@ internal static class Npc
     /// One flag for both brain warnings, so only the first of either is logged.
     /// </summary>
     private static bool warned;
-    private static readonly Dictionary<int, float> marioHp = new();
+    private static readonly Dictionary<int, float> damageDealt = new();
 
     /// <summary>
     /// Searches the collider's parents first, then anything under its root; returns null when
@@ -50,12 +50,12 @@ internal static class Npc
             // Totals are kept per brain instance id until the kill. With damage 3, the totals go 3,
             // 6, 9: the third hit passes 8 and kills whatever health remains, and every hit also
             // removes 1.5 hp.
-            marioHp.TryGetValue(key, out float dealt);
-            dealt += damage; marioHp[key] = dealt;
+            damageDealt.TryGetValue(key, out float dealt);
+            dealt += damage; damageDealt[key] = dealt;
 
             try {                                 // take their health with it so they actually go down
                 var h = brain.behaviour?.health;
-                if (h != null) { h.cur_hp -= damage * 0.5f; if (dealt >= 8f || h.cur_hp <= 0f) { marioHp.Remove(key); h.Kill(); } }
+                if (h != null) { h.cur_hp -= damage * 0.5f; if (dealt >= 8f || h.cur_hp <= 0f) { damageDealt.Remove(key); h.Kill(); } }
             } catch (Exception e) { if (!warned) { warned = true; MelonLogger.Warning("Mario NPC health: " + e.Message); } }
             try { brain.DealDamage(damage); did = true; }
             catch (Exception e) { if (!warned) { warned = true; MelonLogger.Warning("Mario NPC damage: " + e.Message); } }
