@@ -182,10 +182,10 @@ namespace MarioBL
                     anim = st.animID, frame = st.animFrame, flags = st.flags,
                     hide = (byte)((m.controlled && MarioMod.prefHideBody.Value) ? 1 : 0),
                     soundCount = (byte)(m.controlled ? sounds.Length : 0),
-                    s0 = (uint)(sounds.Length > 0 ? sounds[0] : 0),
-                    s1 = (uint)(sounds.Length > 1 ? sounds[1] : 0),
-                    s2 = (uint)(sounds.Length > 2 ? sounds[2] : 0),
-                    s3 = (uint)(sounds.Length > 3 ? sounds[3] : 0) });
+                    s0 = sounds.Length > 0 ? sounds[0] : 0,
+                    s1 = sounds.Length > 1 ? sounds[1] : 0,
+                    s2 = sounds.Length > 2 ? sounds[2] : 0,
+                    s3 = sounds.Length > 3 ? sounds[3] : 0 });
                 idx++;
             }
         }

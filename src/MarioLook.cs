@@ -96,26 +96,25 @@ namespace MarioBL
         // swaps the three recognised hues for this palette's colors
         private void Recolor(ref float r, ref float g, ref float b)
         {
-            MarioColor p = palette;
-            if (p == MarioColor.Mario) return;
+            if (palette == MarioColor.Mario) return;
             // The tests run red, blue, then the third hue, so the first match wins; the third test
             // ignores blue.
             bool redShirt = (r > 0.9f && g < 0.1f && b < 0.1f);
             bool blueCap  = (r < 0.1f && g < 0.1f && b > 0.9f);
             bool yellowSkin = (Mathf.Abs(r - 0.447f) < 0.03f && Mathf.Abs(g - 0.11f) < 0.03f); // #722C1C
-            if (p == MarioColor.Evil)
+            if (palette == MarioColor.Evil)
             {
                 if (redShirt) { r = 0.08f; g = 0.06f; b = 0.07f; }   // red -> near black
                 else if (blueCap) { r = 0.45f; g = 0.02f; b = 0.03f; } // blue -> dark maroon
                 else if (yellowSkin) { r = 0.05f; g = 0.05f; b = 0.05f; } // -> black
             }
-            else if (p == MarioColor.Waluigi)
+            else if (palette == MarioColor.Waluigi)
             {
                 if (redShirt) { r = 0.4f; g = 0.12f; b = 0.62f; }
                 else if (blueCap) { r = 0.1f; g = 0.08f; b = 0.14f; }
                 else if (yellowSkin) { r = 0.95f; g = 0.5f; b = 0.08f; }
             }
-            else if (p == MarioColor.Luigi)
+            else if (palette == MarioColor.Luigi)
             {
                 if (redShirt) { r = 0.05f; g = 0.62f; b = 0.12f; }
                 else if (blueCap) { r = 0.12f; g = 0.14f; b = 0.55f; }
@@ -257,13 +256,13 @@ namespace MarioBL
         /// <summary>
         /// Per palette, unlike the static WingMat, so wings see this palette's baked atlas.
         /// </summary>
-        private Material wingMat2;
+        private Material paletteWingMat;
         public Material GetWingMaterial()
         {
-            if (wingMat2 != null) return wingMat2;
+            if (paletteWingMat != null) return paletteWingMat;
             GetMaterial(); // force tex creation
-            wingMat2 = Effects.SpriteMat(tex, Color.white);
-            return wingMat2;
+            paletteWingMat = Effects.SpriteMat(tex, Color.white);
+            return paletteWingMat;
         }
         private Material vanishMat;
         public Material GetVanishMaterial()

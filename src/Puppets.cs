@@ -30,7 +30,6 @@ namespace MarioBL
             public float lastSeen;
             public MarioColor palette;
             public byte sender;
-            public Effects.Coin dummy;
             public int id = -1;
             /// <summary>
             /// Staging copies of the native buffers: 9216 floats hold 3072 vertices of three
@@ -79,7 +78,7 @@ namespace MarioBL
             Puppet p;
             if (!puppets.TryGetValue(key, out p))
             {
-                p = Create((MarioColor)Mathf.Clamp((int)d.palette, 0, 4));
+                p = Create((MarioColor)Mathf.Clamp(d.palette, 0, 4));
                 // If creation fails the packet is dropped and the next one tries again; a new
                 // puppet starts at the sent position so it does not glide in from the origin.
                 if (p == null) return;

@@ -99,9 +99,8 @@ internal static class Water
         if (Time.time > nextScan) { nextScan = Time.time + 8f; ScanFluidLab(); }
         float? best = null;
 
-        foreach (var fb in fluidLab)
+        foreach (var b in fluidLab)
         {
-            var b = fb;
             if (b.t == null) continue;
             // Offset from the volume center in local space. Only x and z are tested against the
             // footprint.
