@@ -1031,7 +1031,7 @@ namespace MarioBL
             // For example, with HeightM 0.5 the size factor s is 1, so a ground pound deals 3.5,
             // doubled to 7 with the metal cap. The factor is clamped to 0.6..3.
             if (a == SM64.ACT_GROUND_POUND) return 3.5f * s;
-            if (a == 0x018008AC) return 2.2f * s; // jump kicks
+            if (a == SM64.ACT_JUMP_KICK) return 2.2f * s;
             if ((a & SM64.ACT_FLAG_AIR) != 0) return 1.8f * s;  // air attacks
             return 1.2f * s;
         }
@@ -1109,7 +1109,7 @@ namespace MarioBL
                     if (rb != null && !rb.isKinematic)
                     {
                         // kicks shove harder
-                        float push = (act == 0x018008AC ? 1.5f : 1f) * 5f * Mathf.Clamp(h / 0.5f, 0.35f, 3f)
+                        float push = (act == SM64.ACT_JUMP_KICK ? 1.5f : 1f) * 5f * Mathf.Clamp(h / 0.5f, 0.35f, 3f)
                             * Mathf.Clamp(15f / Mathf.Max(rb.mass, 0.1f), 0.15f, 1.5f);
                         // VelocityChange applies the push regardless of mass, since mass was
                         // already folded into the formula.

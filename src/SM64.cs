@@ -339,6 +339,7 @@ public static class SM64
     /// </summary>
     public const uint ACT_FLAG_DIVING       = 0x00080000u; // 524288
     public const uint ACT_GROUND_POUND      = 0x008008A9u; // 8390825
+    public const uint ACT_JUMP_KICK         = 0x018008ACu; // 25168044
     /// <summary>
     /// Passed as the subtype of sm64_mario_take_damage.
     /// </summary>
