@@ -224,7 +224,7 @@ namespace MarioBL
             // into the spill so edge sampling stays within this band's tint.
             for (int yy = -8; yy < SM64.TEX_H + 8; yy++)
             {
-                int srcY = Mathf.Clamp(yy, 0, 63);
+                int srcY = Mathf.Clamp(yy, 0, SM64.TEX_H - 1);
                 for (int x = 0; x < W; x++)
                 {
                     int si = (srcY * SM64.TEX_W + x) * 4;
